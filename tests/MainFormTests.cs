@@ -79,11 +79,11 @@ namespace TelviVo.Tests
 
         private static Button FindButton(Form form, string text) => form.Controls.OfType<Button>().Single(b => b.Text == text);
 
-        private Dictionary<string, string> CollectLogs(string path)
+        private Dictionary<string, string> CollectLogs(string path, string caption)
         {
             Environment.SetEnvironmentVariable("PATH", path);
             File.WriteAllText(Path.Combine(desktop, "selbera_app_logs.zip"), "old archive");
-            Assert.Equal(new[] { "Logs successfully collected!" }, RunProgram(form => FindButton(form, "COLLECT LOGS").PerformClick()));
+            Assert.Equal(new[] { caption }, RunProgram(form => FindButton(form, "COLLECT LOGS").PerformClick()));
             Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(), "SelberaLogs")));
             using (var zip = ZipFile.OpenRead(Path.Combine(desktop, "selbera_app_logs.zip")))
             {
@@ -124,7 +124,7 @@ namespace TelviVo.Tests
             var console = new StringWriter();
             Console.SetOut(console);
 
-            var zip = CollectLogs(stubs + Path.PathSeparator + systemPath);
+            var zip = CollectLogs(stubs + Path.PathSeparator + systemPath, "Logs successfully collected!");
 
             Assert.Equal(new[] { "activity.txt", "busy-ports.txt", "config.json", "net-addresses.txt", "nvidia-smi-out.txt",
                 "selbera_v4_logs/lolminer/y.txt", "selbera_v4_logs/xmrig/x.txt", "selbera_v5_logs/a.txt", "selbera_v5_logs/b.txt" },
@@ -139,9 +139,9 @@ namespace TelviVo.Tests
         }
 
         [Fact]
-        public void CollectLogsLogsWhatIsMissingAndStillZips()
+        public void CollectLogsLogsWhatIsMissingStillZipsAndReportsTheMissingExplorer()
         {
-            var activity = CollectLogs(root)["activity.txt"];
+            var activity = CollectLogs(root, "Log collection failed")["activity.txt"];
 
             Assert.Contains("Folder not found", activity);
             Assert.Contains("Miners folder not found", activity);

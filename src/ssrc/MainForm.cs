@@ -70,6 +70,7 @@ namespace TelviVo
             progressBar.Visible = true;
             progressBar.Style = ProgressBarStyle.Marquee;
 
+            string error = null;
             await Task.Run(() =>
             {
                 string tempPath = Path.Combine(Path.GetTempPath(), "SelberaLogs");
@@ -144,6 +145,7 @@ namespace TelviVo
                 }
                 catch (Exception ex)
                 {
+                    error = ex.Message;
                     Log(activityLog, "Execution error: " + ex.Message);
                 }
                 finally
@@ -153,6 +155,14 @@ namespace TelviVo
             });
 
             progressBar.Visible = false;
+            if (error != null)
+            {
+                MessageBox.Show("An error occurred while collecting the logs: " + error,
+                                "Log collection failed",
+                                MessageBoxButtons.OK,
+                                MessageBoxIcon.Error);
+                return;
+            }
             MessageBox.Show("The logs have been successfully archived. Please send the archive to Selbera Support.",
                             "Logs successfully collected!",
                             MessageBoxButtons.OK,
