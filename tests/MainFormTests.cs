@@ -79,11 +79,16 @@ namespace TelviVo.Tests
 
         private static Button FindButton(Form form, string text) => form.Controls.OfType<Button>().Single(b => b.Text == text);
 
+        // Clicks COLLECT LOGS twice: the second click, while the first collection runs, must start no other.
         private Dictionary<string, string> CollectLogs(string path, string caption)
         {
             Environment.SetEnvironmentVariable("PATH", path);
             File.WriteAllText(Path.Combine(desktop, "selbera_app_logs.zip"), "old archive");
-            Assert.Equal(new[] { caption }, RunProgram(form => FindButton(form, "COLLECT LOGS").PerformClick()));
+            Assert.Equal(new[] { caption }, RunProgram(form =>
+            {
+                FindButton(form, "COLLECT LOGS").PerformClick();
+                FindButton(form, "COLLECT LOGS").PerformClick();
+            }));
             Assert.False(Directory.Exists(Path.Combine(Path.GetTempPath(), "SelberaLogs")));
             using (var zip = ZipFile.OpenRead(Path.Combine(desktop, "selbera_app_logs.zip")))
             {
@@ -136,6 +141,7 @@ namespace TelviVo.Tests
             Assert.NotEmpty(zip["busy-ports.txt"]);
             Assert.NotEmpty(zip["net-addresses.txt"]);
             Assert.Contains("Logs successfully collected and zipped.", console.ToString());
+            Assert.Single(console.ToString().Split('\n'), line => line.StartsWith("Copying Selbera v5 logs"));
         }
 
         [Fact]

@@ -69,6 +69,7 @@ namespace TelviVo
         {
             progressBar.Visible = true;
             progressBar.Style = ProgressBarStyle.Marquee;
+            collectLogsButton.Enabled = false;
 
             string error = null;
             await Task.Run(() =>
@@ -155,6 +156,7 @@ namespace TelviVo
             });
 
             progressBar.Visible = false;
+            collectLogsButton.Enabled = true;
             if (error != null)
             {
                 MessageBox.Show("An error occurred while collecting the logs: " + error,
