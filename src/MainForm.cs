@@ -86,7 +86,7 @@ namespace TelviVo
                 string configJson = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selbera", "config.json");
                 string selberaDb = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selbera", "selbera.db");
                 string selberaDbWal = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Selbera", "selbera.db-wal");
-                string selberaExePath = Path.Combine("C:\\Program Files\\Selbera");
+                string selberaExePath = "C:\\Program Files\\Selbera";
                 
                 try
                 {
